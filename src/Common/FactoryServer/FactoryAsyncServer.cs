@@ -30,7 +30,7 @@ namespace Talvavan.FactoryServer
                 var processor = new TMultiplexedProcessor();
                 processor.RegisterProcessor(CliArguments.ServiceName, new FactoryService.FactoryService.AsyncProcessor(handler));
                 Logger.LogInfo(string.Format("Starting Factory server on port - {0}", CliArguments.ServerPort));
-                TServerSocketTransport serverTransport = new TServerSocketTransport(CliArguments.ServerPort);
+                TServerSocketTransport serverTransport = new TServerSocketTransport(CliArguments.ServerPort, new TConfiguration());
                 var server = new TSimpleAsyncServer(processor, serverTransport, new TBinaryProtocol.Factory(), new TBinaryProtocol.Factory(), new LoggerFactory());
                 SimpleServerEventHandler = new TSimpleServerEventHandler();
                 server.SetEventHandler(SimpleServerEventHandler);
@@ -73,6 +73,7 @@ namespace Talvavan.FactoryServer
         public Task DeleteContextAsync(object serverContext, TProtocol input, TProtocol output, CancellationToken cancellationToken)
         {
             Logger.LogInfo("** DeleteContextAsync => Client is disconnected **");
+            input.Transport.Close();
             if (!input.Transport.IsOpen)
             {
                 Logger.LogInfo("** DeleteContextAsync => Client is disconnected **");

@@ -31,6 +31,8 @@ namespace Talvavan.FactoryServer
         private ImgManagementService imgManagementService = null;
         private ServiceProgrammingCore serviceProgrammingCore = null;
         private AdbManager adbManager = null;
+        private const string WcnssBinFileDevicePath = "/persist/WCNSS_qcom_wlan_nv.bin";
+        private const int WcnssMacAddressOffset = 4;
 
         public FactoryServerHandler(long lDeviceHandle, string sServiceName)
         {
@@ -647,5 +649,433 @@ namespace Talvavan.FactoryServer
             return imeiResponse;
         }
 
+        public ErrorType setImei(SubscriptionType subType, string imei)
+        {
+            Logger.LogDebug("setImei()");
+
+            errorType.ErrorCode = ErrorCode.NO_ERROR;
+            errorType.ErrorString = string.Empty;
+
+            try
+            {
+                // Device Config Service Intialization check
+                if (!isServiceIntialized("Device Config Service"))
+                {
+                    return errorType;
+                }
+
+                Logger.LogDebug("SubscriptionType=" + subType + " & IMEI=" + imei);
+
+                if (!serviceProgrammingCore.SetIMEI(getSubscriptionId(subType), imei))
+                {
+                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
+                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
+                    Logger.LogError("The setImei failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
+                }
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
+                errorType.ErrorString = "setImei throws exception " + ex.Message;
+                Logger.LogException(ex, errorType.ErrorString);
+            }
+
+            return errorType;
+        }
+
+        public MeidResponse getMeid(SubscriptionType subType)
+        {
+            Logger.LogDebug("getMeid()");
+
+            MeidResponse meidResponse = new MeidResponse();
+
+            errorType.ErrorCode = ErrorCode.NO_ERROR;
+            errorType.ErrorString = string.Empty;
+
+            try
+            {
+                // Device Config Service Intialization check
+                if (!isServiceIntialized("Device Config Service"))
+                {
+                    meidResponse.ErrorType = errorType;
+                    return meidResponse;
+                }
+
+                Logger.LogDebug("SubscriptionType=" + subType);
+
+                meidResponse.Meid = serviceProgrammingCore.GetMEID(getSubscriptionId(subType));
+                if (string.IsNullOrEmpty(meidResponse.Meid))
+                {
+                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
+                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
+                    Logger.LogError("The getMeid failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
+                }
+                meidResponse.ErrorType = errorType;
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
+                errorType.ErrorString = "getMeid throws exception " + ex.Message;
+                meidResponse.ErrorType = errorType;
+                Logger.LogException(ex, errorType.ErrorString);
+            }
+
+            return meidResponse;
+        }
+
+        public ErrorType setMeid(SubscriptionType subType, string meid)
+        {
+            Logger.LogDebug("setMeid()");
+
+            errorType.ErrorCode = ErrorCode.NO_ERROR;
+            errorType.ErrorString = string.Empty;
+
+            try
+            {
+                // Device Config Service Intialization check
+                if (!isServiceIntialized("Device Config Service"))
+                {
+                    return errorType;
+                }
+
+                Logger.LogDebug("SubscriptionType=" + subType + " & MEID=" + meid);
+
+                if (!serviceProgrammingCore.SetMEID(getSubscriptionId(subType), meid))
+                {
+                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
+                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
+                    Logger.LogError("The setMeid failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
+                }
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
+                errorType.ErrorString = "setMeid throws exception " + ex.Message;
+                Logger.LogException(ex, errorType.ErrorString);
+            }
+
+            return errorType;
+        }
+
+        public OperatingMode getOperatingMode()
+        {
+            Logger.LogDebug("getOperatingMode()");
+
+            int operatingMode = 0;
+            errorType.ErrorCode = ErrorCode.NO_ERROR;
+            errorType.ErrorString = string.Empty;
+
+            try
+            {
+                // Diag Service Intialization check
+                if (!isServiceIntialized("Diag Service"))
+                {
+                    return (OperatingMode)operatingMode;
+                }
+
+                if (!serviceProgrammingCore.GetOperatingMode(out operatingMode))
+                {
+                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
+                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
+                    Logger.LogError("The getOperatingMode failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
+                }
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
+                errorType.ErrorString = "getOperatingMode throws exception " + ex.Message;
+                Logger.LogException(ex, errorType.ErrorString);
+            }
+
+            return (OperatingMode)operatingMode;
+        }
+
+        public ErrorType setOperatingMode(OperatingMode operatingMode)
+        {
+            Logger.LogDebug("setOperatingMode()");
+
+            errorType.ErrorCode = ErrorCode.NO_ERROR;
+            errorType.ErrorString = string.Empty;
+
+            try
+            {
+                // Diag Service Intialization check
+                if (!isServiceIntialized("Diag Service"))
+                {
+                    return errorType;
+                }
+
+                Logger.LogDebug("OperatingMode=" + operatingMode);
+
+                if (!serviceProgrammingCore.SetOperatingMode((int)operatingMode))
+                {
+                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
+                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
+                    Logger.LogError("The setOperatingMode failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
+                }
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
+                errorType.ErrorString = "setOperatingMode throws exception " + ex.Message;
+                Logger.LogException(ex, errorType.ErrorString);
+            }
+
+            return errorType;
+        }
+
+        public bool validateSpc(string spc)
+        {
+            Logger.LogDebug("validateSpc()");
+
+            bool isValid = false;
+            errorType.ErrorCode = ErrorCode.NO_ERROR;
+            errorType.ErrorString = string.Empty;
+
+            try
+            {
+                // Diag Service Intialization check
+                if (!isServiceIntialized("Diag Service"))
+                {
+                    return false;
+                }
+
+                isValid = serviceProgrammingCore.ValidateSpc(spc);
+                if (!isValid)
+                {
+                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
+                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
+                    Logger.LogError("The validateSpc failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
+                }
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
+                errorType.ErrorString = "validateSpc throws exception " + ex.Message;
+                Logger.LogException(ex, errorType.ErrorString);
+            }
+
+            return isValid;
+        }
+
+        public ErrorType provisionSpc(string currentSpc, string newSpc)
+        {
+            Logger.LogDebug("provisionSpc()");
+
+            errorType.ErrorCode = ErrorCode.NO_ERROR;
+            errorType.ErrorString = string.Empty;
+
+            try
+            {
+                // Diag Service and Device Config Service Intialization check
+                if (!isServiceIntialized("Diag Service") || !isServiceIntialized("Device Config Service"))
+                {
+                    return errorType;
+                }
+
+                if (!serviceProgrammingCore.ProvisionSpc(currentSpc, newSpc))
+                {
+                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
+                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
+                    Logger.LogError("The provisionSpc failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
+                }
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
+                errorType.ErrorString = "provisionSpc throws exception " + ex.Message;
+                Logger.LogException(ex, errorType.ErrorString);
+            }
+
+            return errorType;
+        }
+
+        public string prlGetVersion(string prlFilePath)
+        {
+            Logger.LogDebug("prlGetVersion()");
+
+            string version = string.Empty;
+            errorType.ErrorCode = ErrorCode.NO_ERROR;
+            errorType.ErrorString = string.Empty;
+
+            try
+            {
+                Logger.LogDebug("PRL file path=" + prlFilePath);
+
+                version = serviceProgrammingCore.GetPrlVersion(prlFilePath);
+                if (string.IsNullOrEmpty(version))
+                {
+                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
+                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
+                    Logger.LogError("The prlGetVersion failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
+                }
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
+                errorType.ErrorString = "prlGetVersion throws exception " + ex.Message;
+                Logger.LogException(ex, errorType.ErrorString);
+            }
+
+            return version;
+        }
+
+        public ErrorType getLastError()
+        {
+            Logger.LogDebug("getLastError()");
+
+            return errorType;
+        }
+
+        private static SubscriptionIds getSubscriptionId(SubscriptionType subType)
+        {
+            return subType == SubscriptionType.SUBSCRIPTION_2 ? SubscriptionIds.SUBSCRIPTION_2 : SubscriptionIds.SUBSCRIPTION_1;
+        }
+
+        public ErrorType wcnssBackupBinFile(WcnssOptions wcnssOptions)
+        {
+            Logger.LogDebug("wcnssBackupBinFile()");
+
+            errorType.ErrorCode = ErrorCode.NO_ERROR;
+            errorType.ErrorString = string.Empty;
+
+            try
+            {
+                // ADB Service Intialization check
+                if (!isServiceIntialized("ADB Service"))
+                {
+                    return errorType;
+                }
+
+                Logger.LogDebug("Bin file path=" + wcnssOptions.BinFilePath);
+                adbManager.PullFile(qutsDevice, WcnssBinFileDevicePath, wcnssOptions.BinFilePath);
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
+                errorType.ErrorString = "wcnssBackupBinFile throws exception " + ex.Message;
+                Logger.LogException(ex, errorType.ErrorString);
+            }
+
+            return errorType;
+        }
+
+        public ErrorType wcnssRestoreBinFile(WcnssOptions wcnssOptions)
+        {
+            Logger.LogDebug("wcnssRestoreBinFile()");
+
+            errorType.ErrorCode = ErrorCode.NO_ERROR;
+            errorType.ErrorString = string.Empty;
+
+            try
+            {
+                // ADB Service Intialization check
+                if (!isServiceIntialized("ADB Service"))
+                {
+                    return errorType;
+                }
+
+                Logger.LogDebug("Bin file path=" + wcnssOptions.BinFilePath);
+                if (!Utils.IsFileExists(wcnssOptions.BinFilePath))
+                {
+                    errorType.ErrorCode = ErrorCode.GENERAL_FAILURE;
+                    errorType.ErrorString = "WCNSS bin file - " + wcnssOptions.BinFilePath + " not exists";
+                    Logger.LogError("The wcnssRestoreBinFile failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
+                    return errorType;
+                }
+                adbManager.PushFile(qutsDevice, wcnssOptions.BinFilePath, WcnssBinFileDevicePath);
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
+                errorType.ErrorString = "wcnssRestoreBinFile throws exception " + ex.Message;
+                Logger.LogException(ex, errorType.ErrorString);
+            }
+
+            return errorType;
+        }
+
+        public string wcnssReadMacAddress(WcnssOptions wcnssOptions)
+        {
+            Logger.LogDebug("wcnssReadMacAddress()");
+
+            string macAddress = string.Empty;
+            errorType.ErrorCode = ErrorCode.NO_ERROR;
+            errorType.ErrorString = string.Empty;
+
+            try
+            {
+                // ADB Service Intialization check
+                if (!isServiceIntialized("ADB Service"))
+                {
+                    return string.Empty;
+                }
+
+                string localFile = Path.Combine(Constants.PcatTempFolder(), "WCNSS_qcom_wlan_nv_" + deviceHandle + ".bin");
+                adbManager.PullFile(qutsDevice, WcnssBinFileDevicePath, localFile);
+                byte[] binFile = File.ReadAllBytes(localFile);
+                if (binFile.Length < WcnssMacAddressOffset + 6)
+                {
+                    errorType.ErrorCode = ErrorCode.GENERAL_FAILURE;
+                    errorType.ErrorString = "WCNSS bin file on the device - " + qutsDevice.Description + " holds no MAC address";
+                    Logger.LogError("The wcnssReadMacAddress failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
+                    return string.Empty;
+                }
+                macAddress = Utils.BytesToHex(binFile.Skip(WcnssMacAddressOffset).Take(6).ToArray());
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
+                errorType.ErrorString = "wcnssReadMacAddress throws exception " + ex.Message;
+                Logger.LogException(ex, errorType.ErrorString);
+            }
+
+            return macAddress;
+        }
+
+        public ErrorType wcnssWriteMacAddress(WcnssOptions wcnssOptions)
+        {
+            Logger.LogDebug("wcnssWriteMacAddress()");
+
+            errorType.ErrorCode = ErrorCode.NO_ERROR;
+            errorType.ErrorString = string.Empty;
+
+            try
+            {
+                // ADB Service Intialization check
+                if (!isServiceIntialized("ADB Service"))
+                {
+                    return errorType;
+                }
+
+                Logger.LogDebug("MAC address=" + wcnssOptions.MacAddress);
+                if (wcnssOptions.MacAddress == null || !System.Text.RegularExpressions.Regex.IsMatch(wcnssOptions.MacAddress, "^[0-9A-Fa-f]{2}([:-]?[0-9A-Fa-f]{2}){5}$"))
+                {
+                    errorType.ErrorCode = ErrorCode.GENERAL_FAILURE;
+                    errorType.ErrorString = "Invalid MAC address - " + wcnssOptions.MacAddress + ", a MAC address has 12 hex digits";
+                    Logger.LogError("The wcnssWriteMacAddress failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
+                    return errorType;
+                }
+
+                string localFile = Path.Combine(Constants.PcatTempFolder(), "WCNSS_qcom_wlan_nv_" + deviceHandle + ".bin");
+                adbManager.PullFile(qutsDevice, WcnssBinFileDevicePath, localFile);
+                byte[] binFile = File.ReadAllBytes(localFile);
+                if (binFile.Length < WcnssMacAddressOffset + 6)
+                {
+                    Array.Resize(ref binFile, WcnssMacAddressOffset + 6);
+                }
+                Utils.HexToBytes(wcnssOptions.MacAddress.Replace(":", string.Empty).Replace("-", string.Empty)).CopyTo(binFile, WcnssMacAddressOffset);
+                File.WriteAllBytes(localFile, binFile);
+                adbManager.PushFile(qutsDevice, localFile, WcnssBinFileDevicePath);
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
+                errorType.ErrorString = "wcnssWriteMacAddress throws exception " + ex.Message;
+                Logger.LogException(ex, errorType.ErrorString);
+            }
+
+            return errorType;
+        }
     }
 }

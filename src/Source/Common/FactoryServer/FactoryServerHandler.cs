@@ -99,6 +99,7 @@ namespace Talvavan.FactoryServer
                             metaObj.ReadMeta(BuildDownloadType.Firehose);
                             string productFlavor = downloadBuildOptions.ProductFlavour.ToLower();
                             string storageType = metaObj.StorageTypes.Count > 0 ? downloadBuildOptions.MemoryType.ToString().Split('_').LastOrDefault().ToLower() : string.Empty;
+                            deviceProgrammerFile = new FileInfo(metaObj.GetDeviceProgrammerFile(storageType, productFlavor));
                             Logger.LogInfo("Getting partition images, Build - " + metaObj.MetaBuildPath + ", MemoryType - " + storageType + ", Flavor - " + productFlavor);
                             PartitionImages tmpPartitionImages = metaObj.GetPartitionImages(storageType.ToLower(), productFlavor);
                             if (tmpPartitionImages == null)
@@ -506,6 +507,153 @@ namespace Talvavan.FactoryServer
                 {
                     Logger.LogError("Failed to remove service lock " + deviceManagerInterface.Response.ErrorString, "ERROR");
                 }
+            }
+
+            return errorType;
+        }
+
+        /// <summary>
+        /// To flatten a metabuild: copies its device programmer, rawprogram/patch XMLs and the files they program.
+        /// </summary>
+        /// <param name="downloadBuildOptions"> Downloadbuild Options class </param>
+        /// <param name="outputPath"> flat build folder, or empty for the local flat builds folder </param>
+        /// <returns>flat build folder and device programmer</returns>
+        public FlattenResponse flattenMetaBuild(FactoryService.DownloadBuildOptions downloadBuildOptions, string outputPath)
+        {
+            Logger.LogDebug("flattenMetaBuild()");
+            errorType.ErrorCode = Common.ErrorCode.SUCCESS;
+            errorType.ErrorString = string.Empty;
+            FlattenResponse flattenResponse = new FlattenResponse();
+            flattenResponse.ErrorType = errorType;
+
+            try
+            {
+                BuildDownloadInfo tmpInfo = new BuildDownloadInfo(new FileInfo(downloadBuildOptions.BuildPath));
+                if (!tmpInfo.BuildParameter.Exists || tmpInfo.BuildType != BuildType.METABUILD || tmpInfo.BuildDownloadType != BuildDownloadType.Firehose)
+                {
+                    errorType.ErrorString = "Metabuild Path/File - " + tmpInfo.BuildParameter.Path + " not exists or not a metabuild";
+                    errorType.ErrorCode = Common.ErrorCode.GENERAL_FAILURE;
+                    Logger.LogError("The flattenMetaBuild failed. ErrorCode=" + errorType.ErrorCode.ToString() + ",  ErrorString=" + errorType.ErrorString);
+                    return flattenResponse;
+                }
+
+                MetaBuild metaObj = new MetaBuild(tmpInfo.BuildParameter.Path);
+                metaObj.ReadMeta(BuildDownloadType.Firehose);
+                string productFlavor = (downloadBuildOptions.ProductFlavour ?? string.Empty).ToLower();
+                string storageType = metaObj.StorageTypes.Count > 0 ? downloadBuildOptions.MemoryType.ToString().Split('_').LastOrDefault().ToLower() : string.Empty;
+                if (string.IsNullOrWhiteSpace(outputPath))
+                {
+                    outputPath = System.IO.Path.Combine(Utils.IsLinuxOS ? Constants.localFlatBuildsFolderLinux : Constants.localFlatBuildsFolder, metaObj.MetaBuildId.ToUpper(), storageType.ToUpper(), "FIREHOSE");
+                }
+                Logger.LogInfo("Flattening metabuild - " + metaObj.MetaBuildPath + ", MemoryType - " + storageType + ", Flavor - " + productFlavor + " to " + outputPath);
+
+                PartitionImages tmpPartitionImages = metaObj.GetPartitionImages(storageType, productFlavor);
+                if (string.IsNullOrEmpty(tmpPartitionImages.DeviceProgrammer) || tmpPartitionImages.PartitionFiles.Count <= 0)
+                {
+                    errorType.ErrorString = "Device programmer or raw program files == None for the build - " + metaObj.MetaBuildPath;
+                    errorType.ErrorCode = Common.ErrorCode.GENERAL_FAILURE;
+                    Logger.LogError("The flattenMetaBuild failed. ErrorCode=" + errorType.ErrorCode.ToString() + ",  ErrorString=" + errorType.ErrorString);
+                    return flattenResponse;
+                }
+                if (!Utils.CreateDirectory(outputPath, false))
+                {
+                    errorType.ErrorString = "Failed to create local flatbuild for metabuild - " + outputPath;
+                    errorType.ErrorCode = Common.ErrorCode.GENERAL_FAILURE;
+                    Logger.LogError("The flattenMetaBuild failed. ErrorCode=" + errorType.ErrorCode.ToString() + ",  ErrorString=" + errorType.ErrorString);
+                    return flattenResponse;
+                }
+
+                var filesToCopy = new List<KeyValuePair<string, string>>();
+                foreach (string xmlFile in new[] { tmpPartitionImages.DeviceProgrammer }.Concat(tmpPartitionImages.PartitionFiles).Concat(tmpPartitionImages.PatchFiles))
+                {
+                    filesToCopy.Add(new KeyValuePair<string, string>(xmlFile, Path.GetFileName(xmlFile)));
+                }
+                filesToCopy.AddRange(tmpPartitionImages.PartitionBinFiles.Select(f => new KeyValuePair<string, string>(f.FilePath, f.FileName)));
+                foreach (var fileToCopy in filesToCopy)
+                {
+                    if (!Utils.IsFileExists(fileToCopy.Key))
+                    {
+                        errorType.ErrorString = "Metabuild file - " + fileToCopy.Key + " not exists";
+                        errorType.ErrorCode = Common.ErrorCode.GENERAL_FAILURE;
+                        Logger.LogError("The flattenMetaBuild failed. ErrorCode=" + errorType.ErrorCode.ToString() + ",  ErrorString=" + errorType.ErrorString);
+                        return flattenResponse;
+                    }
+                    string target = Path.Combine(outputPath, fileToCopy.Value);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(fileToCopy.Key, target, true);
+                }
+
+                flattenResponse.FlatBuild = outputPath;
+                flattenResponse.DeviceProgrammer = Path.Combine(outputPath, Path.GetFileName(tmpPartitionImages.DeviceProgrammer));
+                Logger.LogInfo("Flat build - " + flattenResponse.FlatBuild + ", Device programmer - " + flattenResponse.DeviceProgrammer);
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = Common.ErrorCode.GENERAL_FAILURE;
+                errorType.ErrorString = "flattenMetaBuild throws exception " + ex.Message;
+                Logger.LogException(ex, errorType.ErrorString);
+            }
+
+            return flattenResponse;
+        }
+
+        /// <summary>
+        /// To create the digests for a VIP download of a flat build: ChainedTableOfDigests.bin, the SHA-256 of each file
+        /// its rawprogram XMLs program, in order, and DigestsToSign.bin, the SHA-256 of that table.
+        /// </summary>
+        /// <param name="downloadBuildOptions"> Downloadbuild Options class </param>
+        /// <param name="outputPath"> folder of the digest files </param>
+        /// <returns>error code</returns>
+        public Common.ErrorType createDigestForVipDownload(FactoryService.DownloadBuildOptions downloadBuildOptions, string outputPath)
+        {
+            Logger.LogDebug("createDigestForVipDownload()");
+            errorType.ErrorCode = Common.ErrorCode.SUCCESS;
+            errorType.ErrorString = string.Empty;
+
+            try
+            {
+                BuildDownloadInfo tmpInfo = new BuildDownloadInfo(new FileInfo(downloadBuildOptions.BuildPath));
+                if (!Utils.IsDirectoryExists(tmpInfo.BuildParameter.Path) || tmpInfo.BuildType != BuildType.FLATBUILD)
+                {
+                    errorType.ErrorString = "Flatbuild Path - " + tmpInfo.BuildParameter.Path + " not exists or not a flat build";
+                    errorType.ErrorCode = Common.ErrorCode.GENERAL_FAILURE;
+                    Logger.LogError("The createDigestForVipDownload failed. ErrorCode=" + errorType.ErrorCode.ToString() + ",  ErrorString=" + errorType.ErrorString);
+                    return errorType;
+                }
+
+                List<string> rawProgList = string.IsNullOrEmpty(downloadBuildOptions.RawXmls)
+                    ? Directory.GetFiles(tmpInfo.BuildParameter.Path, "rawprogram*.xml", SearchOption.TopDirectoryOnly).ToList()
+                    : downloadBuildOptions.RawXmls.Split(';').Where(f => !string.IsNullOrEmpty(f)).Select(f => Path.Combine(tmpInfo.BuildParameter.Path, f)).ToList();
+                List<PartitionBinFile> programmedFiles = MetaBuild.GetProgrammedFiles(rawProgList);
+                string missingFile = programmedFiles.Select(f => f.FilePath).FirstOrDefault(f => !Utils.IsFileExists(f));
+                if (missingFile != null)
+                {
+                    errorType.ErrorString = "Image file - " + missingFile + " not exists";
+                    errorType.ErrorCode = Common.ErrorCode.GENERAL_FAILURE;
+                    Logger.LogError("The createDigestForVipDownload failed. ErrorCode=" + errorType.ErrorCode.ToString() + ",  ErrorString=" + errorType.ErrorString);
+                    return errorType;
+                }
+
+                using (System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create())
+                {
+                    byte[] chainedTable = programmedFiles.SelectMany(f => sha256.ComputeHash(File.ReadAllBytes(f.FilePath))).ToArray();
+                    if (!Utils.CreateDirectory(outputPath, false))
+                    {
+                        errorType.ErrorString = "Failed to create digest directory path - " + outputPath;
+                        errorType.ErrorCode = Common.ErrorCode.GENERAL_FAILURE;
+                        Logger.LogError("The createDigestForVipDownload failed. ErrorCode=" + errorType.ErrorCode.ToString() + ",  ErrorString=" + errorType.ErrorString);
+                        return errorType;
+                    }
+                    File.WriteAllBytes(Path.Combine(outputPath, "ChainedTableOfDigests.bin"), chainedTable);
+                    File.WriteAllBytes(Path.Combine(outputPath, "DigestsToSign.bin"), sha256.ComputeHash(chainedTable));
+                }
+                Logger.LogInfo("VIP digests of " + programmedFiles.Count + " files written to " + outputPath);
+            }
+            catch (Exception ex)
+            {
+                errorType.ErrorCode = Common.ErrorCode.GENERAL_FAILURE;
+                errorType.ErrorString = "createDigestForVipDownload throws exception " + ex.Message;
+                Logger.LogException(ex, errorType.ErrorString);
             }
 
             return errorType;

@@ -9,12 +9,12 @@ namespace Talvavan.CommonUtils
         public static readonly string localFlatBuildsFolderLinux = Path.Combine(PcatTempFolder(), "FlatBuilds");
 
         /// <summary>
-        /// The PCAT temp folder: PCAT_TEMP when set, else PCAT under the system's temp folder.
+        /// The PCAT temp folder, made when missing: PCAT_TEMP when set, else PCAT under the system's temp folder.
         /// </summary>
         public static string PcatTempFolder()
         {
             string folder = Environment.GetEnvironmentVariable("PCAT_TEMP");
-            return string.IsNullOrEmpty(folder) ? Path.Combine(Path.GetTempPath(), "PCAT") : folder;
+            return Directory.CreateDirectory(string.IsNullOrEmpty(folder) ? Path.Combine(Path.GetTempPath(), "PCAT") : folder).FullName;
         }
     }
 }

@@ -191,6 +191,7 @@ namespace Talvavan.PCATApp.DeviceManagerInterface
                 Response = new ErrorType(ErrorCode.GENERAL_FAILURE, "The service lock of " + serviceLockInfo.ServiceName + " is not held");
                 return false;
             }
+            Response = new ErrorType(ErrorCode.NO_ERROR, string.Empty);
             return true;
         }
 

@@ -649,274 +649,90 @@ namespace Talvavan.FactoryServer
             return imeiResponse;
         }
 
-        public ErrorType setImei(SubscriptionType subType, string imei)
+        /// <summary>
+        /// Runs a request of the service programming core once the services it needs are initialized,
+        /// and sets errorType on every path.
+        /// </summary>
+        private bool serviceProgrammingRequest(string methodName, Func<bool> request, params string[] serviceNames)
         {
-            Logger.LogDebug("setImei()");
+            Logger.LogDebug(methodName + "()");
 
             errorType.ErrorCode = ErrorCode.NO_ERROR;
             errorType.ErrorString = string.Empty;
 
             try
             {
-                // Device Config Service Intialization check
-                if (!isServiceIntialized("Device Config Service"))
+                // Service Intialization check
+                if (serviceNames.Any(name => !isServiceIntialized(name)))
                 {
-                    return errorType;
+                    return false;
                 }
 
-                Logger.LogDebug("SubscriptionType=" + subType + " & IMEI=" + imei);
-
-                if (!serviceProgrammingCore.SetIMEI(getSubscriptionId(subType), imei))
+                if (!request())
                 {
                     errorType.ErrorCode = serviceProgrammingCore.GetLastError();
                     errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
-                    Logger.LogError("The setImei failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
+                    Logger.LogError("The " + methodName + " failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
+                    return false;
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
-                errorType.ErrorString = "setImei throws exception " + ex.Message;
+                errorType.ErrorString = methodName + " throws exception " + ex.Message;
                 Logger.LogException(ex, errorType.ErrorString);
+                return false;
             }
+        }
 
+        public ErrorType setImei(SubscriptionType subType, string imei)
+        {
+            serviceProgrammingRequest("setImei", () => serviceProgrammingCore.SetIMEI(getSubscriptionId(subType), imei), "Device Config Service");
             return errorType;
         }
 
         public MeidResponse getMeid(SubscriptionType subType)
         {
-            Logger.LogDebug("getMeid()");
-
-            MeidResponse meidResponse = new MeidResponse();
-
-            errorType.ErrorCode = ErrorCode.NO_ERROR;
-            errorType.ErrorString = string.Empty;
-
-            try
-            {
-                // Device Config Service Intialization check
-                if (!isServiceIntialized("Device Config Service"))
-                {
-                    meidResponse.ErrorType = errorType;
-                    return meidResponse;
-                }
-
-                Logger.LogDebug("SubscriptionType=" + subType);
-
-                meidResponse.Meid = serviceProgrammingCore.GetMEID(getSubscriptionId(subType));
-                if (string.IsNullOrEmpty(meidResponse.Meid))
-                {
-                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
-                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
-                    Logger.LogError("The getMeid failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
-                }
-                meidResponse.ErrorType = errorType;
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
-                errorType.ErrorString = "getMeid throws exception " + ex.Message;
-                meidResponse.ErrorType = errorType;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
-            return meidResponse;
+            string meid = string.Empty;
+            serviceProgrammingRequest("getMeid", () => !string.IsNullOrEmpty(meid = serviceProgrammingCore.GetMEID(getSubscriptionId(subType))), "Device Config Service");
+            return new MeidResponse { ErrorType = errorType, Meid = meid };
         }
 
         public ErrorType setMeid(SubscriptionType subType, string meid)
         {
-            Logger.LogDebug("setMeid()");
-
-            errorType.ErrorCode = ErrorCode.NO_ERROR;
-            errorType.ErrorString = string.Empty;
-
-            try
-            {
-                // Device Config Service Intialization check
-                if (!isServiceIntialized("Device Config Service"))
-                {
-                    return errorType;
-                }
-
-                Logger.LogDebug("SubscriptionType=" + subType + " & MEID=" + meid);
-
-                if (!serviceProgrammingCore.SetMEID(getSubscriptionId(subType), meid))
-                {
-                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
-                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
-                    Logger.LogError("The setMeid failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
-                }
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
-                errorType.ErrorString = "setMeid throws exception " + ex.Message;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
+            serviceProgrammingRequest("setMeid", () => serviceProgrammingCore.SetMEID(getSubscriptionId(subType), meid), "Device Config Service");
             return errorType;
         }
 
         public OperatingMode getOperatingMode()
         {
-            Logger.LogDebug("getOperatingMode()");
-
             int operatingMode = 0;
-            errorType.ErrorCode = ErrorCode.NO_ERROR;
-            errorType.ErrorString = string.Empty;
-
-            try
-            {
-                // Diag Service Intialization check
-                if (!isServiceIntialized("Diag Service"))
-                {
-                    return (OperatingMode)operatingMode;
-                }
-
-                if (!serviceProgrammingCore.GetOperatingMode(out operatingMode))
-                {
-                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
-                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
-                    Logger.LogError("The getOperatingMode failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
-                }
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
-                errorType.ErrorString = "getOperatingMode throws exception " + ex.Message;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
+            serviceProgrammingRequest("getOperatingMode", () => serviceProgrammingCore.GetOperatingMode(out operatingMode), "Diag Service");
             return (OperatingMode)operatingMode;
         }
 
         public ErrorType setOperatingMode(OperatingMode operatingMode)
         {
-            Logger.LogDebug("setOperatingMode()");
-
-            errorType.ErrorCode = ErrorCode.NO_ERROR;
-            errorType.ErrorString = string.Empty;
-
-            try
-            {
-                // Diag Service Intialization check
-                if (!isServiceIntialized("Diag Service"))
-                {
-                    return errorType;
-                }
-
-                Logger.LogDebug("OperatingMode=" + operatingMode);
-
-                if (!serviceProgrammingCore.SetOperatingMode((int)operatingMode))
-                {
-                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
-                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
-                    Logger.LogError("The setOperatingMode failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
-                }
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
-                errorType.ErrorString = "setOperatingMode throws exception " + ex.Message;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
+            serviceProgrammingRequest("setOperatingMode", () => serviceProgrammingCore.SetOperatingMode((int)operatingMode), "Diag Service");
             return errorType;
         }
 
         public bool validateSpc(string spc)
         {
-            Logger.LogDebug("validateSpc()");
-
-            bool isValid = false;
-            errorType.ErrorCode = ErrorCode.NO_ERROR;
-            errorType.ErrorString = string.Empty;
-
-            try
-            {
-                // Diag Service Intialization check
-                if (!isServiceIntialized("Diag Service"))
-                {
-                    return false;
-                }
-
-                isValid = serviceProgrammingCore.ValidateSpc(spc);
-                if (!isValid)
-                {
-                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
-                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
-                    Logger.LogError("The validateSpc failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
-                }
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
-                errorType.ErrorString = "validateSpc throws exception " + ex.Message;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
-            return isValid;
+            return serviceProgrammingRequest("validateSpc", () => serviceProgrammingCore.ValidateSpc(spc), "Diag Service");
         }
 
         public ErrorType provisionSpc(string currentSpc, string newSpc)
         {
-            Logger.LogDebug("provisionSpc()");
-
-            errorType.ErrorCode = ErrorCode.NO_ERROR;
-            errorType.ErrorString = string.Empty;
-
-            try
-            {
-                // Diag Service and Device Config Service Intialization check
-                if (!isServiceIntialized("Diag Service") || !isServiceIntialized("Device Config Service"))
-                {
-                    return errorType;
-                }
-
-                if (!serviceProgrammingCore.ProvisionSpc(currentSpc, newSpc))
-                {
-                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
-                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
-                    Logger.LogError("The provisionSpc failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
-                }
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
-                errorType.ErrorString = "provisionSpc throws exception " + ex.Message;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
+            serviceProgrammingRequest("provisionSpc", () => serviceProgrammingCore.ProvisionSpc(currentSpc, newSpc), "Diag Service", "Device Config Service");
             return errorType;
         }
 
         public string prlGetVersion(string prlFilePath)
         {
-            Logger.LogDebug("prlGetVersion()");
-
             string version = string.Empty;
-            errorType.ErrorCode = ErrorCode.NO_ERROR;
-            errorType.ErrorString = string.Empty;
-
-            try
-            {
-                Logger.LogDebug("PRL file path=" + prlFilePath);
-
-                version = serviceProgrammingCore.GetPrlVersion(prlFilePath);
-                if (string.IsNullOrEmpty(version))
-                {
-                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
-                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
-                    Logger.LogError("The prlGetVersion failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
-                }
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
-                errorType.ErrorString = "prlGetVersion throws exception " + ex.Message;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
+            serviceProgrammingRequest("prlGetVersion", () => !string.IsNullOrEmpty(version = serviceProgrammingCore.GetPrlVersion(prlFilePath)));
             return version;
         }
 

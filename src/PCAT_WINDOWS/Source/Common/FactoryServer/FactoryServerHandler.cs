@@ -417,70 +417,30 @@ namespace Talvavan.FactoryServer
 
         private delegate bool SimlockRequest(out PCATApp.ServiceProgramming.SimlockStatus simlockStatus);
 
-        private SimlockCommonResponse simlockRequest(string methodName, SimlockOptions simlockOptions, SimlockRequest request)
+        /// <summary>
+        /// Runs a SIM-lock request on the phone through the Diag Service, with SimlockErrorType from its status.
+        /// </summary>
+        private SimlockCommonResponse simlockRequest(string methodName, SimlockRequest request)
         {
-            Logger.LogDebug(methodName + "()");
-
-            errorType.ErrorCode = ErrorCode.Success;
-            errorType.ErrorString = String.Empty;
+            PCATApp.ServiceProgramming.SimlockStatus simlockStatus = PCATApp.ServiceProgramming.SimlockStatus.UNSUPPORTED_TARGET;
+            serviceProgrammingRequest(methodName, () => request(out simlockStatus), "Diag Service");
 
             SimlockErrorType simlockErrorType = new SimlockErrorType();
-            simlockErrorType.ErrorCode = SimlockStatus.UNSUPPORTED_TARGET;
-            simlockErrorType.ErrorString = serviceProgrammingCore.Simlock_GetErrorString(PCATApp.ServiceProgramming.SimlockStatus.UNSUPPORTED_TARGET);
-
-            SimlockCommonResponse simlockCommonResponse = new SimlockCommonResponse();
-            simlockCommonResponse.ErrorType = errorType;
-            simlockCommonResponse.SimlockErrorType = simlockErrorType;
-
-            try
-            {
-                if (!isServiceIntialized("Diag Service"))
-                {
-                    simlockCommonResponse.ErrorType = errorType;
-                    return simlockCommonResponse;
-                }
-
-                if (simlockOptions != null)
-                {
-                    Logger.LogDebug("SimlockSlot=" + simlockOptions.SimlockSlot + " & SimlockCategory=" + simlockOptions.SimlockCategory);
-                }
-
-                PCATApp.ServiceProgramming.SimlockStatus simlockStatus;
-                bool isSuccess = request(out simlockStatus);
-                simlockErrorType.ErrorCode = (FactoryService.SimlockStatus)simlockStatus;
-                simlockErrorType.ErrorString = serviceProgrammingCore.Simlock_GetErrorString(simlockStatus);
-                if (!isSuccess)
-                {
-                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
-                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
-
-                    Logger.LogError("The " + methodName + " failed. ErrorCode=" + errorType.ErrorCode +
-                                    ",  ErrorString=" + errorType.ErrorString + ", Simlock ErrorCode=" + simlockErrorType.ErrorCode +
-                                    " & Simlock ErrorString=" + simlockErrorType.ErrorString);
-                }
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.Exception;
-                errorType.ErrorString = methodName + " throws exception " + ex.Message;
-                simlockCommonResponse.ErrorType = errorType;
-
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
-            return simlockCommonResponse;
+            simlockErrorType.ErrorCode = (FactoryService.SimlockStatus)simlockStatus;
+            simlockErrorType.ErrorString = serviceProgrammingCore.Simlock_GetErrorString(simlockStatus);
+            return new SimlockCommonResponse { ErrorType = errorType, SimlockErrorType = simlockErrorType };
         }
 
         public SimlockCommonResponse simlockSetPolicy(SimlockOptions simlockOptions)
         {
-            return simlockRequest("simlockSetPolicy", simlockOptions, (out PCATApp.ServiceProgramming.SimlockStatus simlockStatus) =>
+            return simlockRequest("simlockSetPolicy", (out PCATApp.ServiceProgramming.SimlockStatus simlockStatus) =>
                 serviceProgrammingCore.Simlock_SetPolicy((PCATApp.ServiceProgramming.SimlockSlotPolicy)simlockOptions.SlotPolicy,
                     (PCATApp.ServiceProgramming.SimlockSubscriptionPolicy)simlockOptions.SubscriptionPolicy, out simlockStatus));
         }
 
         public SimlockCommonResponse simlockCkLock(SimlockOptions simlockOptions)
         {
-            return simlockRequest("simlockCkLock", simlockOptions, (out PCATApp.ServiceProgramming.SimlockStatus simlockStatus) =>
+            return simlockRequest("simlockCkLock", (out PCATApp.ServiceProgramming.SimlockStatus simlockStatus) =>
                 serviceProgrammingCore.Simlock_Lock((PCATApp.ServiceProgramming.SimlockSlot)simlockOptions.SimlockSlot,
                     (PCATApp.ServiceProgramming.SimlockCategory)simlockOptions.SimlockCategory,
                     getSimlockDataConfigurations(simlockOptions.SimlockDataConfigurations ?? new List<SimlockDataConfiguration>()),
@@ -489,7 +449,7 @@ namespace Talvavan.FactoryServer
 
         public SimlockCommonResponse simlockAddLockCodesCK(SimlockOptions simlockOptions)
         {
-            return simlockRequest("simlockAddLockCodesCK", simlockOptions, (out PCATApp.ServiceProgramming.SimlockStatus simlockStatus) =>
+            return simlockRequest("simlockAddLockCodesCK", (out PCATApp.ServiceProgramming.SimlockStatus simlockStatus) =>
                 serviceProgrammingCore.Simlock_AddLockCodesCk((PCATApp.ServiceProgramming.SimlockSlot)simlockOptions.SimlockSlot,
                     (PCATApp.ServiceProgramming.SimlockCategory)simlockOptions.SimlockCategory,
                     getSimlockDataConfigurations(simlockOptions.SimlockDataConfigurations ?? new List<SimlockDataConfiguration>()),
@@ -498,7 +458,7 @@ namespace Talvavan.FactoryServer
 
         public SimlockCommonResponse simlockHckLock(SimlockOptions simlockOptions)
         {
-            return simlockRequest("simlockHckLock", simlockOptions, (out PCATApp.ServiceProgramming.SimlockStatus simlockStatus) =>
+            return simlockRequest("simlockHckLock", (out PCATApp.ServiceProgramming.SimlockStatus simlockStatus) =>
                 serviceProgrammingCore.Simlock_Lock((PCATApp.ServiceProgramming.SimlockSlot)simlockOptions.SimlockSlot,
                     (PCATApp.ServiceProgramming.SimlockCategory)simlockOptions.SimlockCategory,
                     getSimlockDataConfigurations(simlockOptions.SimlockDataConfigurations ?? new List<SimlockDataConfiguration>()),
@@ -508,7 +468,7 @@ namespace Talvavan.FactoryServer
         public SimlockUnlockResponse simlockUnlock(SimlockOptions simlockOptions)
         {
             int numRetriesLeft = 0;
-            SimlockCommonResponse response = simlockRequest("simlockUnlock", simlockOptions, (out PCATApp.ServiceProgramming.SimlockStatus simlockStatus) =>
+            SimlockCommonResponse response = simlockRequest("simlockUnlock", (out PCATApp.ServiceProgramming.SimlockStatus simlockStatus) =>
                 serviceProgrammingCore.Simlock_Unlock((PCATApp.ServiceProgramming.SimlockSlot)simlockOptions.SimlockSlot,
                     (PCATApp.ServiceProgramming.SimlockCategory)simlockOptions.SimlockCategory, simlockOptions.Ck, out numRetriesLeft, out simlockStatus));
 
@@ -522,7 +482,7 @@ namespace Talvavan.FactoryServer
         public SimlockLockResponse simlockGetLockStatus()
         {
             List<PCATApp.ServiceProgramming.SimlockCategoryStatus> categoryStatuses = new List<PCATApp.ServiceProgramming.SimlockCategoryStatus>();
-            SimlockCommonResponse response = simlockRequest("simlockGetLockStatus", null, (out PCATApp.ServiceProgramming.SimlockStatus simlockStatus) =>
+            SimlockCommonResponse response = simlockRequest("simlockGetLockStatus", (out PCATApp.ServiceProgramming.SimlockStatus simlockStatus) =>
                 serviceProgrammingCore.Simlock_GetLockStatus(out categoryStatuses, out simlockStatus));
 
             SimlockLockResponse simlockLockResponse = new SimlockLockResponse();
@@ -540,79 +500,23 @@ namespace Talvavan.FactoryServer
 
         public string simlockGenerateRandomSaltData()
         {
-            Logger.LogDebug("simlockGenerateRandomSaltData()");
-
-            errorType.ErrorCode = ErrorCode.Success;
-            errorType.ErrorString = string.Empty;
-
-            try
-            {
-                return serviceProgrammingCore.Simlock_GenerateRandomSaltData();
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.Exception;
-                errorType.ErrorString = "simlockGenerateRandomSaltData throws exception " + ex.Message;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
-            return string.Empty;
+            string salt = string.Empty;
+            serviceProgrammingRequest("simlockGenerateRandomSaltData", () => !string.IsNullOrEmpty(salt = serviceProgrammingCore.Simlock_GenerateRandomSaltData()));
+            return salt;
         }
 
         public string simlockGenerateRandomCkData(SByte length)
         {
-            Logger.LogDebug("simlockGenerateRandomCkData()");
-
-            errorType.ErrorCode = ErrorCode.Success;
-            errorType.ErrorString = string.Empty;
-
-            try
-            {
-                string ck = serviceProgrammingCore.Simlock_GenerateRandomCkData(length);
-                if (string.IsNullOrEmpty(ck))
-                {
-                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
-                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
-                    Logger.LogError("The simlockGenerateRandomCkData failed. ErrorCode=" + errorType.ErrorCode + " &  ErrorString=" + errorType.ErrorString);
-                }
-                return ck;
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.Exception;
-                errorType.ErrorString = "simlockGenerateRandomCkData throws exception " + ex.Message;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
-            return string.Empty;
+            string ck = string.Empty;
+            serviceProgrammingRequest("simlockGenerateRandomCkData", () => !string.IsNullOrEmpty(ck = serviceProgrammingCore.Simlock_GenerateRandomCkData(length)));
+            return ck;
         }
 
         public string simlockGenerateHckData(string ckData, string saltData, short iterations)
         {
-            Logger.LogDebug("simlockGenerateHckData()");
-
-            errorType.ErrorCode = ErrorCode.Success;
-            errorType.ErrorString = string.Empty;
-
-            try
-            {
-                string hck = serviceProgrammingCore.Simlock_GenerateHckData(ckData, saltData, iterations);
-                if (string.IsNullOrEmpty(hck))
-                {
-                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
-                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
-                    Logger.LogError("The simlockGenerateHckData failed. ErrorCode=" + errorType.ErrorCode + " &  ErrorString=" + errorType.ErrorString);
-                }
-                return hck;
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.Exception;
-                errorType.ErrorString = "simlockGenerateHckData throws exception " + ex.Message;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
-            return string.Empty;
+            string hck = string.Empty;
+            serviceProgrammingRequest("simlockGenerateHckData", () => !string.IsNullOrEmpty(hck = serviceProgrammingCore.Simlock_GenerateHckData(ckData, saltData, iterations)));
+            return hck;
         }
     }
 }

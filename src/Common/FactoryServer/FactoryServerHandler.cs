@@ -650,10 +650,10 @@ namespace Talvavan.FactoryServer
         }
 
         /// <summary>
-        /// Runs a request of the service programming core once the services it needs are initialized,
-        /// and sets errorType on every path.
+        /// Runs a request once the services it needs are initialized, and sets errorType on every path: a failed
+        /// request leaves its reason in errorType (requestFailed), or else in the service programming core.
         /// </summary>
-        private bool serviceProgrammingRequest(string methodName, Func<bool> request, params string[] serviceNames)
+        private bool serviceRequest(string methodName, Func<bool> request, params string[] serviceNames)
         {
             Logger.LogDebug(methodName + "()");
 
@@ -670,8 +670,11 @@ namespace Talvavan.FactoryServer
 
                 if (!request())
                 {
-                    errorType.ErrorCode = serviceProgrammingCore.GetLastError();
-                    errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
+                    if (errorType.ErrorCode == ErrorCode.NO_ERROR)
+                    {
+                        errorType.ErrorCode = serviceProgrammingCore.GetLastError();
+                        errorType.ErrorString = serviceProgrammingCore.GetLastErrorMessage();
+                    }
                     Logger.LogError("The " + methodName + " failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
                     return false;
                 }
@@ -688,51 +691,51 @@ namespace Talvavan.FactoryServer
 
         public ErrorType setImei(SubscriptionType subType, string imei)
         {
-            serviceProgrammingRequest("setImei", () => serviceProgrammingCore.SetIMEI(getSubscriptionId(subType), imei), "Device Config Service");
+            serviceRequest("setImei", () => serviceProgrammingCore.SetIMEI(getSubscriptionId(subType), imei), "Device Config Service");
             return errorType;
         }
 
         public MeidResponse getMeid(SubscriptionType subType)
         {
             string meid = string.Empty;
-            serviceProgrammingRequest("getMeid", () => !string.IsNullOrEmpty(meid = serviceProgrammingCore.GetMEID(getSubscriptionId(subType))), "Device Config Service");
+            serviceRequest("getMeid", () => !string.IsNullOrEmpty(meid = serviceProgrammingCore.GetMEID(getSubscriptionId(subType))), "Device Config Service");
             return new MeidResponse { ErrorType = errorType, Meid = meid };
         }
 
         public ErrorType setMeid(SubscriptionType subType, string meid)
         {
-            serviceProgrammingRequest("setMeid", () => serviceProgrammingCore.SetMEID(getSubscriptionId(subType), meid), "Device Config Service");
+            serviceRequest("setMeid", () => serviceProgrammingCore.SetMEID(getSubscriptionId(subType), meid), "Device Config Service");
             return errorType;
         }
 
         public OperatingMode getOperatingMode()
         {
             int operatingMode = 0;
-            serviceProgrammingRequest("getOperatingMode", () => serviceProgrammingCore.GetOperatingMode(out operatingMode), "Diag Service");
+            serviceRequest("getOperatingMode", () => serviceProgrammingCore.GetOperatingMode(out operatingMode), "Diag Service");
             return (OperatingMode)operatingMode;
         }
 
         public ErrorType setOperatingMode(OperatingMode operatingMode)
         {
-            serviceProgrammingRequest("setOperatingMode", () => serviceProgrammingCore.SetOperatingMode((int)operatingMode), "Diag Service");
+            serviceRequest("setOperatingMode", () => serviceProgrammingCore.SetOperatingMode((int)operatingMode), "Diag Service");
             return errorType;
         }
 
         public bool validateSpc(string spc)
         {
-            return serviceProgrammingRequest("validateSpc", () => serviceProgrammingCore.ValidateSpc(spc), "Diag Service");
+            return serviceRequest("validateSpc", () => serviceProgrammingCore.ValidateSpc(spc), "Diag Service");
         }
 
         public ErrorType provisionSpc(string currentSpc, string newSpc)
         {
-            serviceProgrammingRequest("provisionSpc", () => serviceProgrammingCore.ProvisionSpc(currentSpc, newSpc), "Diag Service", "Device Config Service");
+            serviceRequest("provisionSpc", () => serviceProgrammingCore.ProvisionSpc(currentSpc, newSpc), "Diag Service", "Device Config Service");
             return errorType;
         }
 
         public string prlGetVersion(string prlFilePath)
         {
             string version = string.Empty;
-            serviceProgrammingRequest("prlGetVersion", () => !string.IsNullOrEmpty(version = serviceProgrammingCore.GetPrlVersion(prlFilePath)));
+            serviceRequest("prlGetVersion", () => !string.IsNullOrEmpty(version = serviceProgrammingCore.GetPrlVersion(prlFilePath)));
             return version;
         }
 
@@ -748,133 +751,69 @@ namespace Talvavan.FactoryServer
             return subType == SubscriptionType.SUBSCRIPTION_2 ? SubscriptionIds.SUBSCRIPTION_2 : SubscriptionIds.SUBSCRIPTION_1;
         }
 
+        private bool requestFailed(string errorString)
+        {
+            errorType.ErrorCode = ErrorCode.GENERAL_FAILURE;
+            errorType.ErrorString = errorString;
+            return false;
+        }
+
         public ErrorType wcnssBackupBinFile(WcnssOptions wcnssOptions)
         {
-            Logger.LogDebug("wcnssBackupBinFile()");
-
-            errorType.ErrorCode = ErrorCode.NO_ERROR;
-            errorType.ErrorString = string.Empty;
-
-            try
+            serviceRequest("wcnssBackupBinFile", () =>
             {
-                // ADB Service Intialization check
-                if (!isServiceIntialized("ADB Service"))
-                {
-                    return errorType;
-                }
-
-                Logger.LogDebug("Bin file path=" + wcnssOptions.BinFilePath);
                 adbManager.PullFile(qutsDevice, WcnssBinFileDevicePath, wcnssOptions.BinFilePath);
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
-                errorType.ErrorString = "wcnssBackupBinFile throws exception " + ex.Message;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
+                return true;
+            }, "ADB Service");
             return errorType;
         }
 
         public ErrorType wcnssRestoreBinFile(WcnssOptions wcnssOptions)
         {
-            Logger.LogDebug("wcnssRestoreBinFile()");
-
-            errorType.ErrorCode = ErrorCode.NO_ERROR;
-            errorType.ErrorString = string.Empty;
-
-            try
+            serviceRequest("wcnssRestoreBinFile", () =>
             {
-                // ADB Service Intialization check
-                if (!isServiceIntialized("ADB Service"))
-                {
-                    return errorType;
-                }
-
-                Logger.LogDebug("Bin file path=" + wcnssOptions.BinFilePath);
                 if (!Utils.IsFileExists(wcnssOptions.BinFilePath))
                 {
-                    errorType.ErrorCode = ErrorCode.GENERAL_FAILURE;
-                    errorType.ErrorString = "WCNSS bin file - " + wcnssOptions.BinFilePath + " not exists";
-                    Logger.LogError("The wcnssRestoreBinFile failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
-                    return errorType;
+                    return requestFailed("WCNSS bin file - " + wcnssOptions.BinFilePath + " not exists");
                 }
                 adbManager.PushFile(qutsDevice, wcnssOptions.BinFilePath, WcnssBinFileDevicePath);
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
-                errorType.ErrorString = "wcnssRestoreBinFile throws exception " + ex.Message;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
+                return true;
+            }, "ADB Service");
             return errorType;
+        }
+
+        private string pullWcnssBinFile()
+        {
+            string localFile = Path.Combine(Constants.PcatTempFolder(), "WCNSS_qcom_wlan_nv_" + deviceHandle + ".bin");
+            adbManager.PullFile(qutsDevice, WcnssBinFileDevicePath, localFile);
+            return localFile;
         }
 
         public string wcnssReadMacAddress(WcnssOptions wcnssOptions)
         {
-            Logger.LogDebug("wcnssReadMacAddress()");
-
             string macAddress = string.Empty;
-            errorType.ErrorCode = ErrorCode.NO_ERROR;
-            errorType.ErrorString = string.Empty;
-
-            try
+            serviceRequest("wcnssReadMacAddress", () =>
             {
-                // ADB Service Intialization check
-                if (!isServiceIntialized("ADB Service"))
-                {
-                    return string.Empty;
-                }
-
-                string localFile = Path.Combine(Constants.PcatTempFolder(), "WCNSS_qcom_wlan_nv_" + deviceHandle + ".bin");
-                adbManager.PullFile(qutsDevice, WcnssBinFileDevicePath, localFile);
-                byte[] binFile = File.ReadAllBytes(localFile);
+                byte[] binFile = File.ReadAllBytes(pullWcnssBinFile());
                 if (binFile.Length < WcnssMacAddressOffset + 6)
                 {
-                    errorType.ErrorCode = ErrorCode.GENERAL_FAILURE;
-                    errorType.ErrorString = "WCNSS bin file on the device - " + qutsDevice.Description + " holds no MAC address";
-                    Logger.LogError("The wcnssReadMacAddress failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
-                    return string.Empty;
+                    return requestFailed("WCNSS bin file on the device - " + qutsDevice.Description + " holds no MAC address");
                 }
                 macAddress = Utils.BytesToHex(binFile.Skip(WcnssMacAddressOffset).Take(6).ToArray());
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
-                errorType.ErrorString = "wcnssReadMacAddress throws exception " + ex.Message;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
+                return true;
+            }, "ADB Service");
             return macAddress;
         }
 
         public ErrorType wcnssWriteMacAddress(WcnssOptions wcnssOptions)
         {
-            Logger.LogDebug("wcnssWriteMacAddress()");
-
-            errorType.ErrorCode = ErrorCode.NO_ERROR;
-            errorType.ErrorString = string.Empty;
-
-            try
+            serviceRequest("wcnssWriteMacAddress", () =>
             {
-                // ADB Service Intialization check
-                if (!isServiceIntialized("ADB Service"))
-                {
-                    return errorType;
-                }
-
-                Logger.LogDebug("MAC address=" + wcnssOptions.MacAddress);
                 if (wcnssOptions.MacAddress == null || !System.Text.RegularExpressions.Regex.IsMatch(wcnssOptions.MacAddress, "^[0-9A-Fa-f]{2}([:-]?[0-9A-Fa-f]{2}){5}$"))
                 {
-                    errorType.ErrorCode = ErrorCode.GENERAL_FAILURE;
-                    errorType.ErrorString = "Invalid MAC address - " + wcnssOptions.MacAddress + ", a MAC address has 12 hex digits";
-                    Logger.LogError("The wcnssWriteMacAddress failed. ErrorCode=" + errorType.ErrorCode + ",  ErrorString=" + errorType.ErrorString);
-                    return errorType;
+                    return requestFailed("Invalid MAC address - " + wcnssOptions.MacAddress + ", a MAC address has 12 hex digits");
                 }
-
-                string localFile = Path.Combine(Constants.PcatTempFolder(), "WCNSS_qcom_wlan_nv_" + deviceHandle + ".bin");
-                adbManager.PullFile(qutsDevice, WcnssBinFileDevicePath, localFile);
+                string localFile = pullWcnssBinFile();
                 byte[] binFile = File.ReadAllBytes(localFile);
                 if (binFile.Length < WcnssMacAddressOffset + 6)
                 {
@@ -883,14 +822,8 @@ namespace Talvavan.FactoryServer
                 Utils.HexToBytes(wcnssOptions.MacAddress.Replace(":", string.Empty).Replace("-", string.Empty)).CopyTo(binFile, WcnssMacAddressOffset);
                 File.WriteAllBytes(localFile, binFile);
                 adbManager.PushFile(qutsDevice, localFile, WcnssBinFileDevicePath);
-            }
-            catch (Exception ex)
-            {
-                errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
-                errorType.ErrorString = "wcnssWriteMacAddress throws exception " + ex.Message;
-                Logger.LogException(ex, errorType.ErrorString);
-            }
-
+                return true;
+            }, "ADB Service");
             return errorType;
         }
     }

@@ -423,7 +423,7 @@ namespace Talvavan.FactoryServer
         private SimlockCommonResponse simlockRequest(string methodName, SimlockRequest request)
         {
             PCATApp.ServiceProgramming.SimlockStatus simlockStatus = PCATApp.ServiceProgramming.SimlockStatus.UNSUPPORTED_TARGET;
-            serviceProgrammingRequest(methodName, () => request(out simlockStatus), "Diag Service");
+            serviceRequest(methodName, () => request(out simlockStatus), "Diag Service");
 
             SimlockErrorType simlockErrorType = new SimlockErrorType();
             simlockErrorType.ErrorCode = (FactoryService.SimlockStatus)simlockStatus;
@@ -501,21 +501,21 @@ namespace Talvavan.FactoryServer
         public string simlockGenerateRandomSaltData()
         {
             string salt = string.Empty;
-            serviceProgrammingRequest("simlockGenerateRandomSaltData", () => !string.IsNullOrEmpty(salt = serviceProgrammingCore.Simlock_GenerateRandomSaltData()));
+            serviceRequest("simlockGenerateRandomSaltData", () => !string.IsNullOrEmpty(salt = serviceProgrammingCore.Simlock_GenerateRandomSaltData()));
             return salt;
         }
 
         public string simlockGenerateRandomCkData(SByte length)
         {
             string ck = string.Empty;
-            serviceProgrammingRequest("simlockGenerateRandomCkData", () => !string.IsNullOrEmpty(ck = serviceProgrammingCore.Simlock_GenerateRandomCkData(length)));
+            serviceRequest("simlockGenerateRandomCkData", () => !string.IsNullOrEmpty(ck = serviceProgrammingCore.Simlock_GenerateRandomCkData(length)));
             return ck;
         }
 
         public string simlockGenerateHckData(string ckData, string saltData, short iterations)
         {
             string hck = string.Empty;
-            serviceProgrammingRequest("simlockGenerateHckData", () => !string.IsNullOrEmpty(hck = serviceProgrammingCore.Simlock_GenerateHckData(ckData, saltData, iterations)));
+            serviceRequest("simlockGenerateHckData", () => !string.IsNullOrEmpty(hck = serviceProgrammingCore.Simlock_GenerateHckData(ckData, saltData, iterations)));
             return hck;
         }
     }

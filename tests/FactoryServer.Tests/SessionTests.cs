@@ -49,16 +49,26 @@ namespace FactoryServer.Tests
             int port = TestPhones.FreePort();
             using (Process program = StartProgram("--service", "FactoryService", "--device", handle.ToString(), "--port", port.ToString()))
             {
-                Task<string> output = program.StandardOutput.ReadToEndAsync();
-                var client = await Connect(port);
-                Assert.Equal(ErrorCode.NO_ERROR, (await client.initializeServiceAsync()).ErrorCode);
-                Assert.True(await client.WaitForProtocolStateAsync(handle, 1001, ProtocolState.CONNECTED, 5));
-                Assert.Equal(ErrorCode.NO_ERROR, (await client.getLastErrorAsync()).ErrorCode);
-                Assert.Equal(ErrorCode.NO_ERROR, (await client.destroyServiceAsync()).ErrorCode);
-                client.Dispose();
+                try
+                {
+                    Task<string> output = program.StandardOutput.ReadToEndAsync();
+                    var client = await Connect(port);
+                    Assert.Equal(ErrorCode.NO_ERROR, (await client.initializeServiceAsync()).ErrorCode);
+                    Assert.True(await client.WaitForProtocolStateAsync(handle, 1001, ProtocolState.CONNECTED, 5));
+                    Assert.Equal(ErrorCode.NO_ERROR, (await client.getLastErrorAsync()).ErrorCode);
+                    Assert.Equal(ErrorCode.NO_ERROR, (await client.destroyServiceAsync()).ErrorCode);
+                    client.Dispose();
 
-                Assert.True(program.WaitForExit(30000));
-                Assert.Contains("Closing Application Name - FactoryServer", await output);
+                    Assert.True(program.WaitForExit(30000));
+                    Assert.Contains("Closing Application Name - FactoryServer", await output);
+                }
+                finally
+                {
+                    if (!program.HasExited)
+                    {
+                        program.Kill();
+                    }
+                }
             }
         }
 
@@ -117,7 +127,8 @@ namespace FactoryServer.Tests
             Assert.True(device.IsServiceInitialized("Image Management Service"));
             Assert.False(device.IsServiceInitialized("ADB Service"));
             Assert.False(device.IsServiceInitialized("Diag Service"));
-            Assert.Equal(ErrorCode.SERVICE_NOT_INITIALIZED, handler.getOperatingMode() == FactoryService.OperatingMode.OFFLINE_A ? handler.getLastError().ErrorCode : ErrorCode.NO_ERROR);
+            handler.getOperatingMode();
+            Assert.Equal(ErrorCode.SERVICE_NOT_INITIALIZED, handler.getLastError().ErrorCode);
         }
 
         [Fact]

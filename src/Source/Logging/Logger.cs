@@ -12,8 +12,6 @@ namespace Talvavan.Logging
         private static readonly object syncObject = new object();
         private static StreamWriter logWriter = null;
 
-        public static string LogFilePath { get; private set; }
-
         public static void Initialize(string applicationName)
         {
             lock (syncObject)
@@ -22,8 +20,8 @@ namespace Talvavan.Logging
                 {
                     string logFolder = Path.Combine(Constants.PcatTempFolder(), "Logs");
                     Directory.CreateDirectory(logFolder);
-                    LogFilePath = Path.Combine(logFolder, string.Format("{0}_{1}_{2}.log", applicationName, DateTime.Now.ToString("yyyyMMdd_HHmmss"), System.Diagnostics.Process.GetCurrentProcess().Id));
-                    logWriter = new StreamWriter(LogFilePath, true) { AutoFlush = true };
+                    string logFilePath = Path.Combine(logFolder, string.Format("{0}_{1}_{2}.log", applicationName, DateTime.Now.ToString("yyyyMMdd_HHmmss"), System.Diagnostics.Process.GetCurrentProcess().Id));
+                    logWriter = new StreamWriter(logFilePath, true) { AutoFlush = true };
                 }
                 catch (Exception ex)
                 {

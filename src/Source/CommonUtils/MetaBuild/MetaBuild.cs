@@ -19,7 +19,6 @@ namespace Talvavan.CommonUtils.MetaBuild
         public string MetaBuildPath { get; private set; }
         public string MetaBuildId { get; private set; }
         public List<string> StorageTypes { get; private set; } = new List<string>();
-        public List<string> Flavors { get; private set; } = new List<string>();
 
         public MetaBuild(string metaBuildPath)
         {
@@ -31,7 +30,6 @@ namespace Talvavan.CommonUtils.MetaBuild
             contents = XDocument.Load(Path.Combine(MetaBuildPath, ContentsFileName));
             MetaBuildId = (string)contents.Descendants("build_id").FirstOrDefault() ?? new DirectoryInfo(MetaBuildPath).Name;
             StorageTypes = contents.Descendants().Select(e => (string)e.Attribute("storage_type")).Where(s => s != null).Select(s => s.ToLower()).Distinct().ToList();
-            Flavors = contents.Descendants().Select(e => (string)e.Attribute("flavor")).Where(s => s != null).Select(s => s.ToLower()).Distinct().ToList();
         }
 
         private List<FileInfo> GetFiles(string elementName, string storageType, string flavor)

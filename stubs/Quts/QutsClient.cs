@@ -123,7 +123,7 @@ namespace QUTSManager
 
         public void WriteNvItem(long deviceHandle, int itemId, int subscription, byte[] value)
         {
-            Update(deviceHandle, state => state.NvItems[itemId + "/" + subscription] = BitConverter.ToString(value).Replace("-", string.Empty));
+            Update(deviceHandle, state => state.NvItems[itemId + "/" + subscription] = BytesToHex(value));
         }
 
         public int GetOperatingMode(long deviceHandle)
@@ -174,7 +174,7 @@ namespace QUTSManager
                 entry.Salt = salt;
                 entry.Iterations = iterations;
                 entry.RetriesLeft = numRetries;
-                entry.Codes = BitConverter.ToString(codes).Replace("-", string.Empty);
+                entry.Codes = BytesToHex(codes);
                 entry.NumCodes = numCodes;
                 return 0;
             });
@@ -193,7 +193,7 @@ namespace QUTSManager
                 {
                     return 3;
                 }
-                entry.Codes += BitConverter.ToString(codes).Replace("-", string.Empty);
+                entry.Codes += BytesToHex(codes);
                 entry.NumCodes += numCodes;
                 return 0;
             });
@@ -251,7 +251,7 @@ namespace QUTSManager
             }
             using (var pbkdf2 = new Rfc2898DeriveBytes(System.Text.Encoding.ASCII.GetBytes(ck ?? string.Empty), HexToBytes(entry.Salt), entry.Iterations, HashAlgorithmName.SHA256))
             {
-                return BitConverter.ToString(pbkdf2.GetBytes(32)).Replace("-", string.Empty).Equals(entry.Hck, StringComparison.OrdinalIgnoreCase);
+                return BytesToHex(pbkdf2.GetBytes(32)).Equals(entry.Hck, StringComparison.OrdinalIgnoreCase);
             }
         }
 
@@ -393,6 +393,11 @@ namespace QUTSManager
         }
 
         #endregion
+
+        private static string BytesToHex(byte[] bytes)
+        {
+            return BitConverter.ToString(bytes).Replace("-", string.Empty);
+        }
 
         private static byte[] HexToBytes(string hex)
         {

@@ -148,8 +148,12 @@ namespace Talvavan.PCATApp.DeviceManagerInterface
 
         public bool WaitForProtocolState(QutsDevice device, long protocolHandle, ProtocolState protocolState, int timeout)
         {
-            return WaitFor(() => Client != null && Client.GetDevice(device.DeviceHandle).Protocols
-                .Any(p => p.Handle == protocolHandle && string.Equals(p.State, protocolState.ToString(), StringComparison.OrdinalIgnoreCase)), timeout);
+            return WaitFor(() =>
+            {
+                QutsClient client = Client;
+                return client != null && client.GetDevice(device.DeviceHandle).Protocols
+                    .Any(p => p.Handle == protocolHandle && string.Equals(p.State, protocolState.ToString(), StringComparison.OrdinalIgnoreCase));
+            }, timeout);
         }
 
         public bool WaitForDeviceMode(QutsDevice device, DeviceMode deviceMode, int timeout)

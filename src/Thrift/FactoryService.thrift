@@ -60,7 +60,7 @@ struct DownloadBuildOptions
 {
     1: string BuildPath,
     2: Common.MemoryType MemoryType,
-    3: string ProductFlavour,
+    3: string ProductFlavour = "",
     4: i32 Slot,
     5: bool UseMetaImages,
     6: string DeviceProgrammer,

@@ -102,7 +102,7 @@ namespace QUTSManager
 
         public bool RemoveServiceLock(long deviceHandle, string serviceName)
         {
-            return Update(deviceHandle, state => state.ServiceLocks.Remove(serviceName));
+            return File.Exists(StatePath(deviceHandle)) && Update(deviceHandle, state => state.ServiceLocks.Remove(serviceName));
         }
 
         /// <summary>

@@ -68,10 +68,12 @@ namespace FactoryServer.Tests
         }
 
         [Fact]
-        public void DownloadBuildFailsOnAMissingBuildImageOrHeldServiceLock()
+        public void DownloadBuildFailsBeforeInitializeServiceOrOnAMissingBuildImageOrHeldServiceLock()
         {
-            FactoryServerHandler handler = TestPhones.NewInitializedPhone();
             string build = FlatBuild();
+            FactoryServerHandler handler = new FactoryServerHandler(TestPhones.NewPhone(), "FactoryService");
+            Assert.Equal(ErrorCode.SERVICE_NOT_INITIALIZED, handler.downloadBuild(new DownloadBuildOptions { BuildPath = build }).ErrorCode);
+            Assert.Equal(ErrorCode.NO_ERROR, handler.initializeService().ErrorCode);
             File.Delete(Path.Combine(build, "boot.img"));
 
             Assert.Equal(ErrorCode.GENERAL_FAILURE, handler.downloadBuild(new DownloadBuildOptions { BuildPath = build + "-missing", ProductFlavour = string.Empty }).ErrorCode);
@@ -94,8 +96,8 @@ namespace FactoryServer.Tests
             Assert.Equal("system image", Partition(phone, "system"));
 
             long metaImagesPhone = TestPhones.NewPhone();
-            options.UseMetaImages = true;
-            Assert.Equal(ErrorCode.SUCCESS, TestPhones.Initialized(metaImagesPhone).downloadBuild(options).ErrorCode);
+            var metaImages = new DownloadBuildOptions { BuildPath = options.BuildPath, MemoryType = MemoryType.MEMORY_UFS, UseMetaImages = true };
+            Assert.Equal(ErrorCode.SUCCESS, TestPhones.Initialized(metaImagesPhone).downloadBuild(metaImages).ErrorCode);
             Assert.Equal("boot image", Partition(metaImagesPhone, "boot"));
         }
 

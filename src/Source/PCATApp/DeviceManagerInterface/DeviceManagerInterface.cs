@@ -188,15 +188,15 @@ namespace Talvavan.PCATApp.DeviceManagerInterface
             return true;
         }
 
+        /// <summary>
+        /// Removes the service lock. A lock that is not held leaves nothing to undo, so Response keeps no error (a later
+        /// initializeService is not refused on it) and only its string says why, for the caller's log.
+        /// </summary>
         public bool RemoveServiceLock(ServiceLockInfo serviceLockInfo)
         {
-            if (!Client.RemoveServiceLock(serviceLockInfo.DeviceHandle, serviceLockInfo.ServiceName))
-            {
-                Response = new ErrorType(ErrorCode.GENERAL_FAILURE, "The service lock of " + serviceLockInfo.ServiceName + " is not held");
-                return false;
-            }
-            Response = new ErrorType(ErrorCode.NO_ERROR, string.Empty);
-            return true;
+            bool removed = Client.RemoveServiceLock(serviceLockInfo.DeviceHandle, serviceLockInfo.ServiceName);
+            Response = new ErrorType(ErrorCode.NO_ERROR, removed ? string.Empty : "The service lock of " + serviceLockInfo.ServiceName + " is not held");
+            return removed;
         }
 
         /// <summary>

@@ -65,6 +65,10 @@ namespace FactoryServer.Tests
             Assert.Equal(ErrorCode.SUCCESS, handler.downloadBuild(options).ErrorCode);
             Assert.Null(Partition(phone, "boot"));
             Assert.Equal("new system image", File.ReadAllText(Path.Combine(readBack, "system")));
+
+            var rawXmlsOnly = new DownloadBuildOptions { BuildPath = build, ProductFlavour = string.Empty, RawXmls = "rawprogram0.xml" };
+            Assert.Equal(ErrorCode.SUCCESS, handler.downloadBuild(rawXmlsOnly).ErrorCode);
+            Assert.Equal("boot image", Partition(phone, "boot"));
         }
 
         [Fact]
@@ -96,7 +100,7 @@ namespace FactoryServer.Tests
             Assert.Equal("system image", Partition(phone, "system"));
 
             long metaImagesPhone = TestPhones.NewPhone();
-            var metaImages = new DownloadBuildOptions { BuildPath = options.BuildPath, MemoryType = MemoryType.MEMORY_UFS, UseMetaImages = true };
+            var metaImages = new DownloadBuildOptions { BuildPath = options.BuildPath, MemoryType = MemoryType.MEMORY_UFS, UseMetaImages = true, ProductFlavour = null };
             Assert.Equal(ErrorCode.SUCCESS, TestPhones.Initialized(metaImagesPhone).downloadBuild(metaImages).ErrorCode);
             Assert.Equal("boot image", Partition(metaImagesPhone, "boot"));
         }
@@ -134,6 +138,8 @@ namespace FactoryServer.Tests
             Assert.Equal(ErrorCode.SUCCESS, metaInfo.ErrorType.ErrorCode);
             Assert.Equal(Path.Combine(meta, "common", "ufs", "rawprogram0.xml"), metaInfo.RawXmls);
             Assert.Equal(Path.Combine(meta, "common", "ufs", "prog_firehose_ddr.elf"), metaInfo.DeviceProgrammer);
+            metaInfo = handler.buildInfo(new DownloadBuildOptions { BuildPath = Path.Combine(meta, "contents.xml"), MemoryType = MemoryType.MEMORY_UFS, ProductFlavour = null });
+            Assert.Equal(ErrorCode.SUCCESS, metaInfo.ErrorType.ErrorCode);
         }
 
         [Fact]

@@ -104,6 +104,7 @@ namespace FactoryServer.Tests
 
             Assert.Equal(ErrorCode.InvalidNVItem, handler.setNvItem("NV_UNKNOWN_I", "{}", SubscriptionId.SUBSCRIPTION_ID_1));
             Assert.Equal(ErrorCode.InvalidNVItem, handler.setNvItem("0", "{\"esn\":4294967296}", SubscriptionId.SUBSCRIPTION_ID_1));
+            Assert.Equal(ErrorCode.InvalidNVItem, handler.setNvItem("NV_MEID_I", "{\"meid\":18446744073709551616}", SubscriptionId.SUBSCRIPTION_ID_1));
             Assert.Equal(ErrorCode.InvalidNVItem, handler.setNvItem("0", "{\"serial\":1}", SubscriptionId.SUBSCRIPTION_ID_1));
             Assert.Equal(ErrorCode.InvalidNVItem, handler.setNvItem("550", "{\"ue_imei\":[8,1,2]}", SubscriptionId.SUBSCRIPTION_ID_1));
             Assert.Equal(ErrorCode.InvalidNVItem, handler.setNvItem("85", "{\"digits\":\"1234567\"}", SubscriptionId.SUBSCRIPTION_ID_1));

@@ -73,7 +73,7 @@ namespace FactoryServer.Tests
         }
 
         [Fact]
-        public void ProgramEndsOnBadArguments()
+        public void ProgramEndsOnBadArgumentsOrAPortInUse()
         {
             using (Process program = StartProgram("--service", "FactoryService", "--device", "phone", "--port", "1"))
             {
@@ -81,6 +81,28 @@ namespace FactoryServer.Tests
                 Assert.True(program.WaitForExit(30000));
                 Assert.Contains("Usage: FactoryServer.exe", output);
                 Assert.Contains("Failed to parse Factory Service arguments", output);
+            }
+
+            int port = TestPhones.FreePort();
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, port);
+            listener.Start();
+            using (Process program = StartProgram("--service", "FactoryService", "--device", TestPhones.NewPhone().ToString(), "--port", port.ToString()))
+            {
+                try
+                {
+                    Task<string> output = program.StandardOutput.ReadToEndAsync();
+                    Assert.True(program.WaitForExit(30000));
+                    Assert.Contains("Failed to serve FactoryServer", output.Result);
+                    Assert.DoesNotContain("Started Factory server", output.Result);
+                }
+                finally
+                {
+                    listener.Stop();
+                    if (!program.HasExited)
+                    {
+                        program.Kill();
+                    }
+                }
             }
         }
 

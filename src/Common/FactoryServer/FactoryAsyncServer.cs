@@ -34,6 +34,7 @@ namespace Talvavan.FactoryServer
                 var server = new TSimpleAsyncServer(processor, serverTransport, new TBinaryProtocol.Factory(), new TBinaryProtocol.Factory(), new LoggerFactory());
                 SimpleServerEventHandler = new TSimpleServerEventHandler();
                 server.SetEventHandler(SimpleServerEventHandler);
+                serverTransport.Listen();
                 server.ServeAsync(CancellationTokenSource.Token);
                 Logger.LogInfo(string.Format("Started Factory server on port - {0}", CliArguments.ServerPort));
                 FactoryServer.ServerResetEvent.WaitOne();

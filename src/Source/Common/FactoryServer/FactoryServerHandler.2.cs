@@ -81,7 +81,7 @@ namespace Talvavan.FactoryServer
                             {
                                 metaBuild.ReadMeta(BuildDownloadType.META_BUILD);
 
-                                string productFlavor = downloadBuildOptions.ProductFlavour.ToLower();
+                                string productFlavor = (downloadBuildOptions.ProductFlavour ?? string.Empty).ToLower();
                                 string storageType = (metaBuild.StorageTypes.Count > 0) ? downloadBuildOptions.MemoryType.ToString().Split('_').LastOrDefault().ToLower() : string.Empty;
 
                                 response.DeviceProgrammer = metaBuild.GetDeviceProgrammerFile(storageType, productFlavor);

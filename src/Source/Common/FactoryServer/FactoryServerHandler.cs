@@ -97,7 +97,7 @@ namespace Talvavan.FactoryServer
                                 return errorType;
                             }
                             metaObj.ReadMeta(BuildDownloadType.Firehose);
-                            string productFlavor = downloadBuildOptions.ProductFlavour.ToLower();
+                            string productFlavor = (downloadBuildOptions.ProductFlavour ?? string.Empty).ToLower();
                             string storageType = metaObj.StorageTypes.Count > 0 ? downloadBuildOptions.MemoryType.ToString().Split('_').LastOrDefault().ToLower() : string.Empty;
                             deviceProgrammerFile = new FileInfo(metaObj.GetDeviceProgrammerFile(storageType, productFlavor));
                             Logger.LogInfo("Getting partition images, Build - " + metaObj.MetaBuildPath + ", MemoryType - " + storageType + ", Flavor - " + productFlavor);
@@ -339,7 +339,7 @@ namespace Talvavan.FactoryServer
                                 }
                             }
                             tmpdownloadBuildOptions.PatchXmlList.Clear();
-                            string[] patchProgFileNameList = downloadBuildOptions.PatchXmls.Split(';');
+                            string[] patchProgFileNameList = (downloadBuildOptions.PatchXmls ?? string.Empty).Split(';');
                             foreach (var patchProgFileName in patchProgFileNameList)
                             {
                                 if (string.IsNullOrEmpty(patchProgFileName))
@@ -636,7 +636,13 @@ namespace Talvavan.FactoryServer
 
                 using (System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create())
                 {
-                    byte[] chainedTable = programmedFiles.SelectMany(f => sha256.ComputeHash(File.ReadAllBytes(f.FilePath))).ToArray();
+                    byte[] chainedTable = programmedFiles.SelectMany(f =>
+                    {
+                        using (FileStream imageStream = File.OpenRead(f.FilePath))
+                        {
+                            return sha256.ComputeHash(imageStream);
+                        }
+                    }).ToArray();
                     if (!Utils.CreateDirectory(outputPath, false))
                     {
                         errorType.ErrorString = "Failed to create digest directory path - " + outputPath;

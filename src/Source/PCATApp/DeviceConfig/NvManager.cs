@@ -112,7 +112,7 @@ namespace Talvavan.PCATApp.DeviceConfig
             foreach (JToken item in values)
             {
                 decimal number;
-                decimal max = unsigned ? (decimal)Math.Pow(2, size * 8) - 1 : (decimal)Math.Pow(2, size * 8 - 1) - 1;
+                decimal max = unsigned ? (decimal)(ulong.MaxValue >> (64 - size * 8)) : long.MaxValue >> (64 - size * 8);
                 decimal min = unsigned ? 0 : -max - 1;
                 if (item.Type != JTokenType.Integer || !decimal.TryParse(item.ToString(), out number) || number < min || number > max)
                 {

@@ -73,7 +73,7 @@ namespace FactoryServer.Tests
         }
 
         [Fact]
-        public void ProgramEndsOnBadArgumentsOrAPortInUse()
+        public async Task ProgramEndsOnBadArgumentsOrAPortInUse()
         {
             using (Process program = StartProgram("--service", "FactoryService", "--device", "phone", "--port", "1"))
             {
@@ -92,8 +92,9 @@ namespace FactoryServer.Tests
                 {
                     Task<string> output = program.StandardOutput.ReadToEndAsync();
                     Assert.True(program.WaitForExit(30000));
-                    Assert.Contains("Failed to serve FactoryServer", output.Result);
-                    Assert.DoesNotContain("Started Factory server", output.Result);
+                    string busyPortOutput = await output;
+                    Assert.Contains("Failed to serve FactoryServer", busyPortOutput);
+                    Assert.DoesNotContain("Started Factory server", busyPortOutput);
                 }
                 finally
                 {

@@ -202,11 +202,11 @@ namespace FactoryServer.Tests
             FactoryServerHandler handler = new FactoryServerHandler(handle, "FactoryService");
             handler.initializeService();
 
-            Assert.True(handler.WaitForProtocolStateAsync(handle, 1001, ProtocolState.DISCONNECTED, 1));
-            Assert.False(handler.WaitForProtocolStateAsync(handle, 1001, ProtocolState.CONNECTED, 1));
-            Assert.False(handler.WaitForProtocolStateAsync(handle, 0, ProtocolState.CONNECTED, 1));
+            Assert.True(handler.WaitForProtocolState(handle, 1001, ProtocolState.DISCONNECTED, 1));
+            Assert.False(handler.WaitForProtocolState(handle, 1001, ProtocolState.CONNECTED, 1));
+            Assert.False(handler.WaitForProtocolState(handle, 0, ProtocolState.CONNECTED, 1));
             Assert.Contains("invalid protocol handle", handler.getLastError().ErrorString);
-            Assert.False(handler.WaitForProtocolStateAsync(999999, 1001, ProtocolState.CONNECTED, 1));
+            Assert.False(handler.WaitForProtocolState(999999, 1001, ProtocolState.CONNECTED, 1));
             Assert.Contains("unable to find the device", handler.getLastError().ErrorString);
         }
     }

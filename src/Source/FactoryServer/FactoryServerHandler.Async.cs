@@ -133,7 +133,7 @@ namespace Talvavan.FactoryServer
             return response;
         }
 
-        public bool WaitForProtocolStateAsync(long deviceHandle, long protocolHandle, ProtocolState protocolState, int timeout)
+        public bool WaitForProtocolState(long deviceHandle, long protocolHandle, ProtocolState protocolState, int timeout)
         {
             this.errorType = new ErrorType(ErrorCode.ERROR_NONE, string.Empty);
             var value = false;
@@ -366,7 +366,7 @@ namespace Talvavan.FactoryServer
 
         public Task<bool> WaitForProtocolStateAsync(long deviceHandle, long protocolHandle, ProtocolState protocolState, int timeout, CancellationToken cancellationToken = default(CancellationToken))
         {
-            return Task.FromResult(this.WaitForProtocolStateAsync(deviceHandle, protocolHandle, protocolState, timeout));
+            return Task.FromResult(this.WaitForProtocolState(deviceHandle, protocolHandle, protocolState, timeout));
         }
 
         #endregion FactoryService Methods

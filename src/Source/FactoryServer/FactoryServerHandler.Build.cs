@@ -252,7 +252,7 @@ namespace Talvavan.FactoryServer
                     }
                     if (string.IsNullOrWhiteSpace(tmpdownloadBuildOptions.JsonPath))
                     {
-                        #region RawCodeCode
+                        #region Raw program and patch XMLs
                         List<System.IO.FileInfo> tmpRawProgList = new List<System.IO.FileInfo>();
                         List<System.IO.FileInfo> tmpPatchProgList = new List<System.IO.FileInfo>();
                         tmpdownloadBuildOptions.PatchXmlList = new List<string>();

@@ -175,10 +175,10 @@ namespace Talvavan.FactoryServer
             errorType.ErrorCode = ErrorCode.UNKNOWN_ERROR;
             errorType.ErrorString = string.Empty;
 
-            bool errorAdbService = false;
-            bool errorDevCfgService = false;
-            bool errorDiagService = false;
-            bool errorImgManagementService = false;
+            bool adbServiceInitialized = false;
+            bool devCfgServiceInitialized = false;
+            bool diagServiceInitialized = false;
+            bool imgManagementServiceInitialized = false;
 
             try
             {
@@ -213,8 +213,8 @@ namespace Talvavan.FactoryServer
 
 
                 // Image Management Service
-                errorImgManagementService = qutsDevice.IsServiceInitialized("Image Management Service");
-                if (!errorImgManagementService)
+                imgManagementServiceInitialized = qutsDevice.IsServiceInitialized("Image Management Service");
+                if (!imgManagementServiceInitialized)
                 {
                     if (deviceManagerInterface.WaitForServiceAvailable(qutsDevice, "Image Management Service", 30))
                     {
@@ -225,7 +225,7 @@ namespace Talvavan.FactoryServer
                         }
                         else
                         {
-                            errorImgManagementService = true;
+                            imgManagementServiceInitialized = true;
                         }
                     }
                     else
@@ -241,8 +241,8 @@ namespace Talvavan.FactoryServer
                 if (!haveBootProtocol)
                 {
                     // ADB Service
-                    errorAdbService = qutsDevice.IsServiceInitialized("ADB Service");
-                    if (!errorAdbService)
+                    adbServiceInitialized = qutsDevice.IsServiceInitialized("ADB Service");
+                    if (!adbServiceInitialized)
                     {
                         if (deviceManagerInterface.WaitForServiceAvailable(qutsDevice, "ADB Service", 30))
                         {
@@ -253,7 +253,7 @@ namespace Talvavan.FactoryServer
                             }
                             else
                             {
-                                errorAdbService = true;
+                                adbServiceInitialized = true;
                             }
                         }
                         else
@@ -264,8 +264,8 @@ namespace Talvavan.FactoryServer
                     }
 
                     // Device Config Service
-                    errorDevCfgService = qutsDevice.IsServiceInitialized("Device Config Service");
-                    if (!errorDevCfgService)
+                    devCfgServiceInitialized = qutsDevice.IsServiceInitialized("Device Config Service");
+                    if (!devCfgServiceInitialized)
                     {
                         if (deviceManagerInterface.WaitForServiceAvailable(qutsDevice, "Device Config Service", 30))
                         {
@@ -282,7 +282,7 @@ namespace Talvavan.FactoryServer
                             }
                             else
                             {
-                                errorDevCfgService = true;
+                                devCfgServiceInitialized = true;
                             }
                         }
                         else
@@ -293,8 +293,8 @@ namespace Talvavan.FactoryServer
                     }
 
                     // Diag Service
-                    errorDiagService = qutsDevice.IsServiceInitialized("Diag Service");
-                    if (!errorDiagService)
+                    diagServiceInitialized = qutsDevice.IsServiceInitialized("Diag Service");
+                    if (!diagServiceInitialized)
                     {
                         if (deviceManagerInterface.WaitForServiceAvailable(qutsDevice, "Diag Service", 30))
                         {
@@ -311,7 +311,7 @@ namespace Talvavan.FactoryServer
                             }
                             else
                             {
-                                errorDiagService = true;
+                                diagServiceInitialized = true;
                             }
                         }
                         else
@@ -323,9 +323,9 @@ namespace Talvavan.FactoryServer
                 }
 
                 Logger.LogDebug(String.Format("Service Initialization Status, ADB Service - {0},  Diag Service - {1},  Device Config Service - {2},  Image Management Service - {3}",
-                    errorAdbService, errorDiagService, errorDevCfgService, errorImgManagementService));
+                    adbServiceInitialized, diagServiceInitialized, devCfgServiceInitialized, imgManagementServiceInitialized));
 
-                if (errorAdbService | errorDiagService | errorDevCfgService | errorImgManagementService)
+                if (adbServiceInitialized | diagServiceInitialized | devCfgServiceInitialized | imgManagementServiceInitialized)
                 {
                     errorType.ErrorCode = ErrorCode.NO_ERROR;
                     errorType.ErrorString = "Factory service initialized successfully on the device - " + qutsDevice.Description;

@@ -69,7 +69,7 @@ namespace Talvavan.FactoryServer
                 }
                 string buildPath = string.Empty;
                 ImageManagementService.DownloadBuildOptions tmpdownloadBuildOptions = new ImageManagementService.DownloadBuildOptions();             
-                tmpdownloadBuildOptions.Slot = (int)downloadBuildOptions.Slot;
+                tmpdownloadBuildOptions.Slot = downloadBuildOptions.Slot;
                 FileInfo deviceProgrammerFile = null;
                 string relativePath = string.Empty;
                 if (tmpInfo.BuildDownloadType == BuildDownloadType.Firehose)
@@ -417,7 +417,7 @@ namespace Talvavan.FactoryServer
                     tmpdownloadBuildOptions.MemoryType = downloadBuildOptions.MemoryType;
                     tmpdownloadBuildOptions.ReadImages = downloadBuildOptions.ReadImages;
                     tmpdownloadBuildOptions.ValidationMode = downloadBuildOptions.ValidationMode;
-                    tmpdownloadBuildOptions.Slot = (int)downloadBuildOptions.Slot;
+                    tmpdownloadBuildOptions.Slot = downloadBuildOptions.Slot;
                     tmpdownloadBuildOptions.PartitionIndexList = downloadBuildOptions.PartitionIndexList;
                     tmpdownloadBuildOptions.PreservationOption = downloadBuildOptions.PreservationOption;
 

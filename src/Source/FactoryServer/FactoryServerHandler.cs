@@ -395,8 +395,7 @@ namespace Talvavan.FactoryServer
                 // Find DM protocol info
                 if (qutsDevice.IsFusion)
                 {
-                    var protocols = qutsDevice.Protocols;
-                    foreach (var protocol in protocols.ToList<ProtocolInfo>())
+                    foreach (var protocol in qutsDevice.Protocols.ToList())
                     {
                         if (protocol.ProtocolType == protocolType)
                         {

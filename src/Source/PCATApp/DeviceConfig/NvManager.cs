@@ -112,7 +112,7 @@ namespace Talvavan.PCATApp.DeviceConfig
             foreach (JToken item in values)
             {
                 decimal number;
-                decimal max = unsigned ? (decimal)(ulong.MaxValue >> (64 - size * 8)) : long.MaxValue >> (64 - size * 8);
+                decimal max = unsigned ? ulong.MaxValue >> (64 - size * 8) : long.MaxValue >> (64 - size * 8);
                 decimal min = unsigned ? 0 : -max - 1;
                 if (item.Type != JTokenType.Integer || !decimal.TryParse(item.ToString(), out number) || number < min || number > max)
                 {

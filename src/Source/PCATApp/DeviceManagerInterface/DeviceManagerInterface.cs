@@ -32,7 +32,7 @@ namespace Talvavan.PCATApp.DeviceManagerInterface
 
         private DeviceManagerInterface()
         {
-            QutsClient client = Client;
+            _ = Client;
         }
 
         /// <summary>
